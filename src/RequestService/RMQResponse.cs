@@ -1,0 +1,9 @@
+using PosServer.Model;
+
+namespace RequestService
+{
+    public class RMQResponse : IRMQResponse
+    {
+        public string JStr { get; set; }
+    }
+}
