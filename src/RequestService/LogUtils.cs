@@ -11,7 +11,7 @@ namespace RequestService
         {
             try
             {
-                string path = AppDomain.CurrentDomain.BaseDirectory + "qrLog\\";
+                string path = AppDomain.CurrentDomain.BaseDirectory + "qrLog" + Path.DirectorySeparatorChar;
                 if (!Directory.Exists(path))
                 {
                     Directory.CreateDirectory(path);
@@ -29,11 +29,11 @@ namespace RequestService
             }
         }
 
-        private static void WriteLog(string str, bool isglobal)
+        public static void WriteLog(string str, bool isglobal)
         {
             try
             {
-                string path = AppDomain.CurrentDomain.BaseDirectory + "qrLog\\";
+                string path = AppDomain.CurrentDomain.BaseDirectory + "qrLog" + Path.DirectorySeparatorChar;
                 if (!Directory.Exists(path))
                 {
                     Directory.CreateDirectory(path);

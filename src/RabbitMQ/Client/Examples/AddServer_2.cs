@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Threading.Tasks;
 
 using RabbitMQ.Client;
@@ -25,10 +26,10 @@ namespace RabbitMQ.Client.Examples
         public static int sum = 0;
 
         //^MQ信息^...................................
-        public static readonly string hostName = "shopmq.example";
+        public static readonly string hostName = ConfigurationManager.AppSettings["shopmq_host"] ?? "shopmq.example";
         public static readonly string virtualHost = "shopoffline";
-        public static readonly string userName = "<mq-user>";
-        public static readonly string password = "<mq-password>";
+        public static readonly string userName = ConfigurationManager.AppSettings["shopmq_user"] ?? "<mq-user>";
+        public static readonly string password = ConfigurationManager.AppSettings["shopmq_password"] ?? "<mq-password>";
 
         public static readonly string hostNameTest = "203.0.113.10";
         public static readonly string virtualHostTest = "test_storev3_offline";
@@ -303,10 +304,10 @@ namespace RabbitMQ.Client.Examples
         public static int sum = 0;
 
         //^MQ信息^...................................
-        public static readonly string hostName = "shopmq.example";
+        public static readonly string hostName = ConfigurationManager.AppSettings["shopmq_host"] ?? "shopmq.example";
         public static readonly string virtualHost = "shopoffline";
-        public static readonly string userName = "<mq-user>";
-        public static readonly string password = "<mq-password>";
+        public static readonly string userName = ConfigurationManager.AppSettings["shopmq_user"] ?? "<mq-user>";
+        public static readonly string password = ConfigurationManager.AppSettings["shopmq_password"] ?? "<mq-password>";
 
         public static readonly string hostNameTest = "203.0.113.10";
         public static readonly string virtualHostTest = "test_storev3_offline";
@@ -582,10 +583,10 @@ namespace RabbitMQ.Client.Examples
         public static int sum = 0;
 
         //^MQ信息^...................................
-        public static string hostName = "mq.example";
+        public static string hostName = ConfigurationManager.AppSettings["mq_host"] ?? "mq.example";
         public static string virtualHost = "wxdshop_offline";
-        public static string userName = "<mq-user-offline>";
-        public static string password = "<mq-password-offline>";
+        public static string userName = ConfigurationManager.AppSettings["mq_user"] ?? "<mq-user-offline>";
+        public static string password = ConfigurationManager.AppSettings["mq_password"] ?? "<mq-password-offline>";
 
         public static readonly string hostNameTest = "203.0.113.11";
         public static readonly string virtualHostTest = "test_storev3_offline";
@@ -664,9 +665,9 @@ namespace RabbitMQ.Client.Examples
                 {
                     myModel.QueueDeclare(autocode, false, false, false, arguments);
                     myModel.BasicQos(0, 5, false);
-                    AddServer test = new AddServer(new Subscription(myModel, autocode));
                     if (!dic.ContainsKey(autocode))
                     {
+                        AddServer test = new AddServer(new Subscription(myModel, autocode));
                         dic.Add(autocode, test);
                         test.MainLoop();
                         restart = 1;

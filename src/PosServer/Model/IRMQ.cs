@@ -1,0 +1,16 @@
+namespace PosServer.Model
+{
+    /// <summary>
+    /// MQ请求
+    /// </summary>
+    public interface IRMQRequest
+    {
+    }
+
+    /// <summary>
+    /// MQ响应
+    /// </summary>
+    public interface IRMQResponse
+    {
+    }
+}
