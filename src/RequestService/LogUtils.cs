@@ -17,8 +17,8 @@ namespace RequestService
                     Directory.CreateDirectory(path);
                 }
                 string filepath = ToFileNamePart(authcode)+"_"+System.DateTime.Now.ToString("yyyyMMdd")+"MQ.txt";
-                FileStream myFs = new FileStream(path + filepath, FileMode.Append);
-                StreamWriter myStreamWriter = new StreamWriter(myFs, Encoding.UTF8);
+                using FileStream myFs = new FileStream(path + filepath, FileMode.Append);
+                using StreamWriter myStreamWriter = new StreamWriter(myFs, Encoding.UTF8);
                 myStreamWriter.WriteLine(DateTime.Now.ToString("HH:mm:ss.fff") + "----" + str);
                 myStreamWriter.Close();
                 myFs.Close();
@@ -43,8 +43,8 @@ namespace RequestService
                 {
                     filepath = "global-" + filepath;
                 }
-                FileStream myFs = new FileStream(path + filepath, FileMode.Append);
-                StreamWriter myStreamWriter = new StreamWriter(myFs, Encoding.UTF8);
+                using FileStream myFs = new FileStream(path + filepath, FileMode.Append);
+                using StreamWriter myStreamWriter = new StreamWriter(myFs, Encoding.UTF8);
                 myStreamWriter.WriteLine(DateTime.Now.ToString("HH:mm:ss.fff") + "----" + str);
                 myStreamWriter.Close();
                 myFs.Close();

@@ -5,7 +5,7 @@ using RabbitMQ.Client.Examples;
 namespace RequestService
 {
     /// <summary>
-    /// AddServer 的 MQ 连接池
+    /// AddServer, AddServer_1, AddServer_2 的 MQ 连接池
     /// </summary>
     public class MQHelper
     {
@@ -13,28 +13,32 @@ namespace RequestService
         private static List<IConnection> freeConnections = new List<IConnection>();
 
         /// <summary>
-        /// 取一个空闲连接, 没有则新建
+        /// 取一个连到 cf 所指 MQ 的空闲连接, 没有则新建; cf 为空时连 AddServer 的 MQ
         /// </summary>
-        public static IConnection CreateMQConnectionInPoolNew()
+        public static IConnection CreateMQConnectionInPoolNew(ConnectionFactory cf = null)
         {
+            if (cf == null)
+            {
+                cf = new ConnectionFactory
+                {
+                    HostName = AddServer.hostName,
+                    VirtualHost = AddServer.virtualHost,
+                    UserName = AddServer.userName,
+                    Password = AddServer.password
+                };
+            }
+            string name = cf.UserName + "@" + cf.HostName + "/" + cf.VirtualHost;
             lock (freeConnections)
             {
                 freeConnections.RemoveAll(c => !c.IsOpen);
-                if (freeConnections.Count > 0)
+                IConnection conn = freeConnections.Find(c => c.ClientProvidedName == name);
+                if (conn != null)
                 {
-                    IConnection conn = freeConnections[0];
-                    freeConnections.RemoveAt(0);
+                    freeConnections.Remove(conn);
                     return conn;
                 }
             }
-            ConnectionFactory cf = new ConnectionFactory
-            {
-                HostName = AddServer.hostName,
-                VirtualHost = AddServer.virtualHost,
-                UserName = AddServer.userName,
-                Password = AddServer.password
-            };
-            return cf.CreateConnection();
+            return cf.CreateConnection(name);
         }
 
         /// <summary>

@@ -221,19 +221,23 @@ namespace RequestService.Tests
         }
 
         [Fact]
-        public void MqRestartRecreatesListenersOnPooledConnections()
+        public void MqRestartRecreatesEveryListenerOnItsOwnQueue()
         {
-            string auth = AddServer.dic.Keys.First();
-            AddServer before = AddServer.dic[auth];
+            Dictionary<string, AddServer> before = AddServer.dic.Concat(AddServer_2.dic).ToDictionary(d => d.Key, d => d.Value);
 
-            Task restart = Task.Run(() => AddServer.MqRestart());
-            // the closed listener's Start loop comes back after 200 ms and must not take calls from the new one
+            Assert.True(Task.Run(() => AddServer.MqRestart()).Wait(5000));
+            Assert.True(Task.Run(() => AddServer_2.MqRestart()).Wait(5000));
+            // the closed listeners' Start loops come back after 200 ms and must not take calls from the new ones
             Thread.Sleep(1000);
 
-            Assert.NotNull(Call(auth, "Nope", "Query", "{}", 5000));
-            Assert.NotNull(Call(auth, "Nope", "Query", "{}", 5000));
-            Assert.False(restart.IsCompleted);
-            Assert.NotSame(before, AddServer.dic[auth]);
+            foreach (string queue in before.Keys)
+            {
+                Assert.NotNull(Call(queue, "Nope", "Query", "{}", 5000));
+                Assert.NotNull(Call(queue, "Nope", "Query", "{}", 5000));
+                Assert.NotSame(before[queue], queue.EndsWith("queue2") ? AddServer_2.dic[queue] : AddServer.dic[queue]);
+            }
+            // CreateMq redeclared each queue2 as AddServer_2.Start had declared it
+            Assert.All(AddServer_2.dic.Keys, queue => Assert.True(AddServer_2.err_count_dic.ContainsKey(queue)));
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Threading.Tasks;
@@ -37,12 +38,13 @@ namespace RabbitMQ.Client.Examples
         public static readonly string passwordTest = "<mq-test-password>";
 
         public static IConnection conn;
-        public static Dictionary<string, AddServer> dic = new Dictionary<string, AddServer>();
+        public static ConcurrentDictionary<string, AddServer> dic = new ConcurrentDictionary<string, AddServer>();
         
-        public static Dictionary<string, int> err_count_dic = new Dictionary<string, int>();
+        public static ConcurrentDictionary<string, int> err_count_dic = new ConcurrentDictionary<string, int>();
 
         public static void Start(string autocode, int messagettl = 30)
         {
+            begin:
             if (!PosServer.BLL.BLL.wxsf_testurl)
             {
                 cf.HostName = hostName;
@@ -93,7 +95,7 @@ namespace RabbitMQ.Client.Examples
                 #region 声明队列
 
                 #region MQ信息
-                sum++;
+                Interlocked.Increment(ref sum);
                 PosServer.BLL.GLog.WriteLog2("mq sum=" + sum.ToString());
                 #endregion
 
@@ -108,7 +110,7 @@ namespace RabbitMQ.Client.Examples
                     AddServer test = new AddServer(new Subscription(myModel, autocode));
                     if (!dic.ContainsKey(autocode))
                     {
-                        dic.Add(autocode, test);
+                        dic.TryAdd(autocode, test);
                         test.MainLoop();
                         restart = 1;
                     }
@@ -123,13 +125,14 @@ namespace RabbitMQ.Client.Examples
                     LogUtils.Log(autocode, "autocode:" + autocode + " ex:" + ex.Message);
 
                 }
+                myModel.Dispose();
                 #endregion
 
                 #region 循环
                 if (restart == 1)
                 {
                     #region MQ信息
-                    sum--;
+                    Interlocked.Decrement(ref sum);
                     PosServer.BLL.GLog.WriteLog2("--mq sum=" + sum.ToString());
                     #endregion
 
@@ -138,7 +141,7 @@ namespace RabbitMQ.Client.Examples
 
                     if (dic.ContainsKey(autocode))
                     {
-                        dic.Remove(autocode);
+                        dic.TryRemove(autocode, out _);
                     }
 
                     DataTable dt = _liteDal.SelectByUserActive();
@@ -156,7 +159,7 @@ namespace RabbitMQ.Client.Examples
                     }
                     Thread.Sleep(200);
 
-                    Start(autocode, 30);
+                    goto begin;
                 }
                 #endregion
 
@@ -167,7 +170,7 @@ namespace RabbitMQ.Client.Examples
 
                 if (dic.ContainsKey(autocode))
                 {
-                    dic.Remove(autocode);
+                    dic.TryRemove(autocode, out _);
                 }
 
                 DataTable dt = _liteDal.SelectByUserActive();
@@ -187,7 +190,7 @@ namespace RabbitMQ.Client.Examples
                 conn = null;
                 Thread.Sleep(5000);
 
-                Start(autocode, 30);
+                goto begin;
             }
 
         }
@@ -204,19 +207,19 @@ namespace RabbitMQ.Client.Examples
             foreach (KeyValuePair<string, AddServer> item in dic)
             {
                 item.Value.Close();
-                CreateMq(item.Key);
+                Task.Factory.StartNew(() => CreateMq(item.Key), TaskCreationOptions.LongRunning);
             }
         }
 
         public static void CreateMq(string authcode)
         {
 
-            IConnection conn = MQHelper.CreateMQConnectionInPoolNew();
+            IConnection conn = MQHelper.CreateMQConnectionInPoolNew(cf);
             IModel model = conn.CreateModel();
 
             Dictionary<string, object> arguments = new Dictionary<string, object>
             {
-                {"x-message-ttl", 60 * 30 * 1000 }
+                {"x-message-ttl", 30 * 1000 }
             };
             model.QueueDeclare(authcode, false, false, false, arguments);
             MQHelper.ResetMQConnectionToFree(conn);
@@ -228,19 +231,20 @@ namespace RabbitMQ.Client.Examples
                 try
                 {
                     //移除
-                    dic.Remove(authcode);
+                    dic.TryRemove(authcode, out _);
 
-                    err_count_dic.Remove(authcode);
+                    err_count_dic.TryRemove(authcode, out _);
                 }
                 catch (Exception) { }
             }
             //新建
-            dic.Add(authcode, test);
+            dic.TryAdd(authcode, test);
 
-            err_count_dic.Add(authcode, 0);
+            err_count_dic.TryAdd(authcode, 0);
 
             //开始线程
             test.MainLoop();
+            model.Dispose();
 
         }
 
@@ -315,12 +319,13 @@ namespace RabbitMQ.Client.Examples
         public static readonly string passwordTest = "<mq-test-password>";
 
         public static IConnection conn;
-        public static Dictionary<string, AddServer> dic = new Dictionary<string, AddServer>();
+        public static ConcurrentDictionary<string, AddServer> dic = new ConcurrentDictionary<string, AddServer>();
         
-        public static Dictionary<string, int> err_count_dic = new Dictionary<string, int>();
+        public static ConcurrentDictionary<string, int> err_count_dic = new ConcurrentDictionary<string, int>();
 
         public static void Start(string autocode, int messagettl = 30)
         {
+            begin:
             if (!PosServer.BLL.BLL.wxsf_testurl)
             {
                 cf.HostName = hostName;
@@ -371,7 +376,7 @@ namespace RabbitMQ.Client.Examples
                 #region 声明队列
 
                 #region MQ信息
-                sum++;
+                Interlocked.Increment(ref sum);
                 PosServer.BLL.GLog.WriteLog2("mq sum=" + sum.ToString());
                 #endregion
 
@@ -386,7 +391,7 @@ namespace RabbitMQ.Client.Examples
                     AddServer test = new AddServer(new Subscription(myModel, autocode));
                     if (!dic.ContainsKey(autocode))
                     {
-                        dic.Add(autocode, test);
+                        dic.TryAdd(autocode, test);
                         test.MainLoop();
                         restart = 1;
                     }
@@ -401,13 +406,14 @@ namespace RabbitMQ.Client.Examples
                     LogUtils.Log(autocode, "autocode:" + autocode + " ex:" + ex.Message);
 
                 }
+                myModel.Dispose();
                 #endregion
 
                 #region 循环
                 if (restart == 1)
                 {
                     #region MQ信息
-                    sum--;
+                    Interlocked.Decrement(ref sum);
                     PosServer.BLL.GLog.WriteLog2("--mq sum=" + sum.ToString());
                     #endregion
 
@@ -416,7 +422,7 @@ namespace RabbitMQ.Client.Examples
 
                     if (dic.ContainsKey(autocode))
                     {
-                        dic.Remove(autocode);
+                        dic.TryRemove(autocode, out _);
                     }
 
                     DataTable dt = _liteDal.SelectByUserActive();
@@ -434,7 +440,7 @@ namespace RabbitMQ.Client.Examples
                     }
                     Thread.Sleep(200);
 
-                    Start(autocode, 30);
+                    goto begin;
                 }
                 #endregion
 
@@ -445,7 +451,7 @@ namespace RabbitMQ.Client.Examples
 
                 if (dic.ContainsKey(autocode))
                 {
-                    dic.Remove(autocode);
+                    dic.TryRemove(autocode, out _);
                 }
 
                 DataTable dt = _liteDal.SelectByUserActive();
@@ -465,7 +471,7 @@ namespace RabbitMQ.Client.Examples
                 conn = null;
                 Thread.Sleep(5000);
 
-                Start(autocode, 30);
+                goto begin;
             }
 
         }
@@ -482,19 +488,19 @@ namespace RabbitMQ.Client.Examples
             foreach (KeyValuePair<string, AddServer> item in dic)
             {
                 item.Value.Close();
-                CreateMq(item.Key);
+                Task.Factory.StartNew(() => CreateMq(item.Key), TaskCreationOptions.LongRunning);
             }
         }
 
         public static void CreateMq(string authcode)
         {
 
-            IConnection conn = MQHelper.CreateMQConnectionInPoolNew();
+            IConnection conn = MQHelper.CreateMQConnectionInPoolNew(cf);
             IModel model = conn.CreateModel();
 
             Dictionary<string, object> arguments = new Dictionary<string, object>
             {
-                {"x-message-ttl", 60 * 30 * 1000 }
+                {"x-message-ttl", 30 * 1000 }
             };
             model.QueueDeclare(authcode, false, false, false, arguments);
             MQHelper.ResetMQConnectionToFree(conn);
@@ -506,19 +512,20 @@ namespace RabbitMQ.Client.Examples
                 try
                 {
                     //移除
-                    dic.Remove(authcode);
+                    dic.TryRemove(authcode, out _);
 
-                    err_count_dic.Remove(authcode);
+                    err_count_dic.TryRemove(authcode, out _);
                 }
                 catch (Exception) { }
             }
             //新建
-            dic.Add(authcode, test);
+            dic.TryAdd(authcode, test);
 
-            err_count_dic.Add(authcode, 0);
+            err_count_dic.TryAdd(authcode, 0);
 
             //开始线程
             test.MainLoop();
+            model.Dispose();
 
         }
 
@@ -594,12 +601,13 @@ namespace RabbitMQ.Client.Examples
         public static readonly string passwordTest = "guest";
 
         public static IConnection conn;
-        public static Dictionary<string, AddServer> dic = new Dictionary<string, AddServer>();
+        public static ConcurrentDictionary<string, AddServer> dic = new ConcurrentDictionary<string, AddServer>();
         
-        public static Dictionary<string, int> err_count_dic = new Dictionary<string, int>();
+        public static ConcurrentDictionary<string, int> err_count_dic = new ConcurrentDictionary<string, int>();
 
         public static void Start(string autocode, int ttl = 30)
         {
+            begin:
             if (!PosServer.BLL.BLL.wxsf_testurl)
             {
                 cf.HostName = hostName;
@@ -653,13 +661,13 @@ namespace RabbitMQ.Client.Examples
                 #region 声明队列
 
                 #region MQ信息
-                sum++;
+                Interlocked.Increment(ref sum);
                 PosServer.BLL.GLog.WriteLog2("mq sum=" + sum.ToString());
                 #endregion
 
                 Dictionary<string, object> arguments = new Dictionary<string, object>
                 {
-                    {"x-message-ttl", 60 * 30 * 1000 }
+                    {"x-message-ttl", 60 * ttl * 1000 }
                 };
                 try
                 {
@@ -668,7 +676,7 @@ namespace RabbitMQ.Client.Examples
                     if (!dic.ContainsKey(autocode))
                     {
                         AddServer test = new AddServer(new Subscription(myModel, autocode));
-                        dic.Add(autocode, test);
+                        dic.TryAdd(autocode, test);
                         test.MainLoop();
                         restart = 1;
                     }
@@ -683,13 +691,14 @@ namespace RabbitMQ.Client.Examples
                     LogUtils.Log(autocode, "autocode:" + autocode + " ex:" + ex.Message);
 
                 }
+                myModel.Dispose();
                 #endregion
 
                 #region 循环
                 if (restart == 1)
                 {
                     #region MQ信息
-                    sum--;
+                    Interlocked.Decrement(ref sum);
                     PosServer.BLL.GLog.WriteLog2("--mq sum=" + sum.ToString());
                     #endregion
 
@@ -698,7 +707,7 @@ namespace RabbitMQ.Client.Examples
 
                     if (dic.ContainsKey(autocode))
                     {
-                        dic.Remove(autocode);
+                        dic.TryRemove(autocode, out _);
                     }
 
                     DataTable dt = _liteDal.SelectByUserActive();
@@ -716,7 +725,7 @@ namespace RabbitMQ.Client.Examples
                     }
                     Thread.Sleep(200);
 
-                    Start(autocode, 30);
+                    goto begin;
                 }
                 #endregion
 
@@ -727,7 +736,7 @@ namespace RabbitMQ.Client.Examples
 
                 if (dic.ContainsKey(autocode))
                 {
-                    dic.Remove(autocode);
+                    dic.TryRemove(autocode, out _);
                 }
 
                 //循环查看数据库是否有这个门店
@@ -751,7 +760,7 @@ namespace RabbitMQ.Client.Examples
                 conn = null;
                 Thread.Sleep(5000);
 
-                Start(autocode, 30);
+                goto begin;
             }
 
         }
@@ -771,7 +780,7 @@ namespace RabbitMQ.Client.Examples
             foreach (KeyValuePair<string, AddServer> item in dic)
             {
                 item.Value.Close();
-                CreateMq(item.Key);
+                Task.Factory.StartNew(() => CreateMq(item.Key), TaskCreationOptions.LongRunning);
             }
         }
 
@@ -795,19 +804,20 @@ namespace RabbitMQ.Client.Examples
                 try
                 {
                     //移除
-                    dic.Remove(authcode);
+                    dic.TryRemove(authcode, out _);
 
-                    err_count_dic.Remove(authcode);
+                    err_count_dic.TryRemove(authcode, out _);
                 }
                 catch { }
             }
             //新建
-            dic.Add(authcode, test);
+            dic.TryAdd(authcode, test);
 
-            err_count_dic.Add(authcode, 0);
+            err_count_dic.TryAdd(authcode, 0);
 
             //开始线程
             test.MainLoop();
+            model.Dispose();
 
         }
 
