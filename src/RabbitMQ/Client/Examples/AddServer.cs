@@ -107,11 +107,11 @@ namespace RabbitMQ.Client.Examples
                 {
                     myModel.QueueDeclare(autocode, false, false, false, arguments);
                     myModel.BasicQos(0, 5, false);
-                    AddServer test = new AddServer(new Subscription(myModel, autocode));
+                    AddServer server = new AddServer(new Subscription(myModel, autocode));
                     if (!dic.ContainsKey(autocode))
                     {
-                        dic.TryAdd(autocode, test);
-                        test.MainLoop();
+                        dic.TryAdd(autocode, server);
+                        server.MainLoop();
                         restart = 1;
                     }
                     else
@@ -224,7 +224,7 @@ namespace RabbitMQ.Client.Examples
             model.QueueDeclare(authcode, false, false, false, arguments);
             MQHelper.ResetMQConnectionToFree(conn);
 
-            AddServer test = new AddServer(new Subscription(model, authcode));
+            AddServer server = new AddServer(new Subscription(model, authcode));
 
             if (dic.ContainsKey(authcode))//如果存在线程
             {
@@ -238,12 +238,12 @@ namespace RabbitMQ.Client.Examples
                 catch (Exception) { }
             }
             //新建
-            dic.TryAdd(authcode, test);
+            dic.TryAdd(authcode, server);
 
             err_count_dic.TryAdd(authcode, 0);
 
             //开始线程
-            test.MainLoop();
+            server.MainLoop();
             model.Dispose();
 
         }
@@ -388,11 +388,11 @@ namespace RabbitMQ.Client.Examples
                 {
                     myModel.QueueDeclare(autocode, false, false, false, arguments);
                     myModel.BasicQos(0, 5, false);
-                    AddServer test = new AddServer(new Subscription(myModel, autocode));
+                    AddServer server = new AddServer(new Subscription(myModel, autocode));
                     if (!dic.ContainsKey(autocode))
                     {
-                        dic.TryAdd(autocode, test);
-                        test.MainLoop();
+                        dic.TryAdd(autocode, server);
+                        server.MainLoop();
                         restart = 1;
                     }
                     else
@@ -505,7 +505,7 @@ namespace RabbitMQ.Client.Examples
             model.QueueDeclare(authcode, false, false, false, arguments);
             MQHelper.ResetMQConnectionToFree(conn);
 
-            AddServer test = new AddServer(new Subscription(model, authcode));
+            AddServer server = new AddServer(new Subscription(model, authcode));
 
             if (dic.ContainsKey(authcode))//如果存在线程
             {
@@ -519,12 +519,12 @@ namespace RabbitMQ.Client.Examples
                 catch (Exception) { }
             }
             //新建
-            dic.TryAdd(authcode, test);
+            dic.TryAdd(authcode, server);
 
             err_count_dic.TryAdd(authcode, 0);
 
             //开始线程
-            test.MainLoop();
+            server.MainLoop();
             model.Dispose();
 
         }
@@ -675,9 +675,9 @@ namespace RabbitMQ.Client.Examples
                     myModel.BasicQos(0, 5, false);
                     if (!dic.ContainsKey(autocode))
                     {
-                        AddServer test = new AddServer(new Subscription(myModel, autocode));
-                        dic.TryAdd(autocode, test);
-                        test.MainLoop();
+                        AddServer server = new AddServer(new Subscription(myModel, autocode));
+                        dic.TryAdd(autocode, server);
+                        server.MainLoop();
                         restart = 1;
                     }
                     else
@@ -797,7 +797,7 @@ namespace RabbitMQ.Client.Examples
             model.QueueDeclare(authcode, false, false, false, arguments);
             MQHelper.ResetMQConnectionToFree(conn);
 
-            AddServer test = new AddServer(new Subscription(model, authcode));
+            AddServer server = new AddServer(new Subscription(model, authcode));
 
             if (dic.ContainsKey(authcode))//如果存在线程
             {
@@ -811,12 +811,12 @@ namespace RabbitMQ.Client.Examples
                 catch { }
             }
             //新建
-            dic.TryAdd(authcode, test);
+            dic.TryAdd(authcode, server);
 
             err_count_dic.TryAdd(authcode, 0);
 
             //开始线程
-            test.MainLoop();
+            server.MainLoop();
             model.Dispose();
 
         }
