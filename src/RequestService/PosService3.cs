@@ -65,14 +65,14 @@ namespace RequestService
                 byte[] bodyBuffer = inputStream;
                 jsonStr = System.Text.Encoding.UTF8.GetString(bodyBuffer);
 
-                object obj1 = null;
+                object request = null;
                 using (MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(jsonStr)))
                 {
                     DataContractJsonSerializer serializer = new DataContractJsonSerializer(requstGener);
-                    obj1 = serializer.ReadObject(ms);
+                    request = serializer.ReadObject(ms);
                 }
 
-                if (obj1 == null) throw new ApplicationException("ReadObject失败");
+                if (request == null) throw new ApplicationException("ReadObject失败");
 
                 //MethedInfo
                 MethodInfo methodInfo = classType.GetMethod(actionName);
@@ -80,7 +80,7 @@ namespace RequestService
                     throw new ApplicationException("请求对象方法[PosServer.BLL." + className + "." + actionName + "]不存在");
 
                 // 调用方法
-                string resultJsonStr = methodInfo.MakeGenericMethod(obj1.GetType()).Invoke(Activator.CreateInstance(classType), new object[] { obj1 }) as string;
+                string resultJsonStr = methodInfo.MakeGenericMethod(request.GetType()).Invoke(Activator.CreateInstance(classType), new object[] { request }) as string;
 
                 //返回结果
                 bodyBuffer = Encoding.UTF8.GetBytes(resultJsonStr);
